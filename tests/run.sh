@@ -29,5 +29,11 @@ mkdir "$out/alone" && cp "$bin/PasswordReset.InstallUtil.exe" "$bin/log4net.dll"
 check "log4net.config from the current folder" 1 "Missing argument" \
     -- bash -c "cd 002_PasswordResetInstallUtil/src && mono '$out/alone/PasswordReset.InstallUtil.exe'"
 
+# WPF does not run under Mono: check what App's StartupUri loads, MainWindow's compiled XAML in the exe.
+browser=001_PasswordResetBrowser/src/bin/Debug/net48/PasswordReset.Browser.exe
+check "Browser holds its main window" 0 "mainwindow.baml" -- csharp -e "foreach (System.Collections.DictionaryEntry e in
+    new System.Resources.ResourceReader(System.Reflection.Assembly.LoadFrom(\"$browser\")
+    .GetManifestResourceStream(\"PasswordReset.Browser.g.resources\"))) print(e.Key);"
+
 echo "$passed passed, $failed failed"
 [ "$failed" -eq 0 ]
