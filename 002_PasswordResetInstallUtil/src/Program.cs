@@ -205,11 +205,12 @@ namespace PasswordReset.InstallUtil
                 }
 
                 // Stop is only requested while the service is running, because in other states the
-                // call could throw.
+                // call could throw; it is awaited so that removal does not meet a stopping service.
                 if (pswdReset.Status == ServiceControllerStatus.Running)
                 {
                     Log.Info("Stopping password reset launcher service...");
                     pswdReset.Stop();
+                    pswdReset.WaitForStatus(ServiceControllerStatus.Stopped);
                 }
             }
         }
@@ -274,7 +275,7 @@ namespace PasswordReset.InstallUtil
 
         private static void CallInstallUtil(string[] args)
         {
-            var installUtilCall = new Process()
+            using (var installUtilCall = new Process()
                 {
                     StartInfo =
                         {
@@ -284,24 +285,25 @@ namespace PasswordReset.InstallUtil
                             RedirectStandardOutput = true,
                             RedirectStandardError = true
                         }
-                };
-
-            installUtilCall.ErrorDataReceived += (sender, e) => Log.Error(e.Data);
-            installUtilCall.OutputDataReceived += (sender, e) => Log.Info(e.Data);
-            // Output and error can only be redirected when shell execute is off.
-            installUtilCall.StartInfo.UseShellExecute = false;
-            installUtilCall.Start();
-            // Reading starts before WaitForExit so that a full output pipe cannot block
-            // InstallUtil while this process waits for it.
-            installUtilCall.BeginOutputReadLine();
-            installUtilCall.BeginErrorReadLine();
-            installUtilCall.WaitForExit();
-
-            // A non-zero exit code becomes an exception, which Main logs and turns into exit code
-            // 1.
-            if (installUtilCall.ExitCode != 0)
+                })
             {
-                throw new Exception(string.Format("InstallUtil error: {0}", installUtilCall.ExitCode));
+                installUtilCall.ErrorDataReceived += (sender, e) => Log.Error(e.Data);
+                installUtilCall.OutputDataReceived += (sender, e) => Log.Info(e.Data);
+                // Output and error can only be redirected when shell execute is off.
+                installUtilCall.StartInfo.UseShellExecute = false;
+                installUtilCall.Start();
+                // Reading starts before WaitForExit so that a full output pipe cannot block
+                // InstallUtil while this process waits for it.
+                installUtilCall.BeginOutputReadLine();
+                installUtilCall.BeginErrorReadLine();
+                installUtilCall.WaitForExit();
+
+                // A non-zero exit code becomes an exception, which Main logs and turns into exit code
+                // 1.
+                if (installUtilCall.ExitCode != 0)
+                {
+                    throw new Exception(string.Format("InstallUtil error: {0}", installUtilCall.ExitCode));
+                }
             }
         }
     }
