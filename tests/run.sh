@@ -5,7 +5,7 @@ dotnet build PasswordReset.slnx -v q -nologo || exit 2
 out=$(mktemp -d)
 trap 'rm -rf "$out"' EXIT
 gcc -shared -fPIC -o "$out/osversion.so" stubs/osversion/osversion.c -ldl || exit 2
-bin=$PWD/002_PasswordResetInstallUtil/src/bin/Debug/net48
+bin=$PWD/src/PasswordReset.InstallUtil/bin/Debug/net48
 passed=0 failed=0
 
 # check NAME EXPECTED_EXIT TEXT... -- COMMAND...: the command's exit code and each text in its output
@@ -27,10 +27,10 @@ check "switch in another case runs Uninstall" 1 "Error: " "Program.Uninstall" --
 
 mkdir "$out/alone" && cp "$bin/PasswordReset.InstallUtil.exe" "$bin/log4net.dll" "$out/alone/"
 check "log4net.config from the current folder" 1 "Missing argument" \
-    -- bash -c "cd 002_PasswordResetInstallUtil/src && mono '$out/alone/PasswordReset.InstallUtil.exe'"
+    -- bash -c "cd src/PasswordReset.InstallUtil && mono '$out/alone/PasswordReset.InstallUtil.exe'"
 
 # WPF does not run under Mono: check what App's StartupUri loads, MainWindow's compiled XAML in the exe.
-browser=001_PasswordResetBrowser/src/bin/Debug/net48/PasswordReset.Browser.exe
+browser=src/PasswordReset.Browser/bin/Debug/net48/PasswordReset.Browser.exe
 check "Browser holds its main window" 0 "mainwindow.baml" -- csharp -e "foreach (System.Collections.DictionaryEntry e in
     new System.Resources.ResourceReader(System.Reflection.Assembly.LoadFrom(\"$browser\")
     .GetManifestResourceStream(\"PasswordReset.Browser.g.resources\"))) print(e.Key);"
